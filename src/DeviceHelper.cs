@@ -481,7 +481,7 @@ namespace ZalbeTra
             }
         }
 
-        private static async Task<string> TryLoginAsync(string url, HttpClient http, string password,
+        internal static async Task<string> TryLoginAsync(string url, HttpClient http, string password,
             System.Threading.CancellationToken ct)
         {
             if (string.IsNullOrWhiteSpace(password))

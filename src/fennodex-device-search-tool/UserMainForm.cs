@@ -67,6 +67,9 @@ namespace EvviLia
 
         private static void SetCueText(TextBox textBox, string cueText)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return; // EM_SETCUEBANNER is user32's: Mono has no such entry point
+
             if (textBox.IsHandleCreated)
             {
                 SendMessage(textBox.Handle, EmSetCueBanner, IntPtr.Zero, cueText);
