@@ -54,6 +54,7 @@ namespace ZalbeTra
                 sock.Send(req, req.Length, new IPEndPoint(broadcast, DiscoveryPort));
 
                 var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                var refreshes = new List<Task>();
                 while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
                 {
                     try
@@ -64,22 +65,27 @@ namespace ZalbeTra
                         var dev = ParseDevice(json);
                         if (dev != null)
                         {
-                            await RefreshDeviceIdentityAsync(dev, Math.Min(timeoutMs, 2500), AdminPassword, ct);
-                            lock (devices)
+                            // refresh while the next replies are read, so a slow device doesn't run out the deadline
+                            refreshes.Add(Task.Run(async () =>
                             {
-                                string key = BuildDeviceKey(dev);
-                                if (!devices.ContainsKey(key))
+                                await RefreshDeviceIdentityAsync(dev, Math.Min(timeoutMs, 2500), AdminPassword, ct);
+                                lock (devices)
                                 {
-                                    devices[key] = dev;
-                                    DeviceFound?.Invoke(dev);
-                                    Log?.Invoke($"  发现: {dev.IP} ({dev.Model}, {dev.License})");
+                                    string key = BuildDeviceKey(dev);
+                                    if (!devices.ContainsKey(key))
+                                    {
+                                        devices[key] = dev;
+                                        DeviceFound?.Invoke(dev);
+                                        Log?.Invoke($"  发现: {dev.IP} ({dev.Model}, {dev.License})");
+                                    }
                                 }
-                            }
+                            }));
                         }
                     }
                     catch (SocketException) { break; }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
                 }
+                await Task.WhenAll(refreshes);
             }
             catch (Exception ex)
             {

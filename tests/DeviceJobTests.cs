@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using FennodexDevice;
@@ -31,6 +33,20 @@ namespace FennodexTests
             Assert.Equal(new[] { "VSS-D16", "VSS-E-4K", "" }, devices.Select(d => d.Model));
             Assert.Equal(new bool?[] { true, false, true }, devices.Select(d => d.Activated));
             Assert.Equal(new[] { "标准版|True|16", "|False|0", "|False|0" }, devices.Select(d => $"{d.License}|{d.LicenseValid}|{d.Channels}"));
+        }
+
+        [Fact]
+        public async Task ScanLocal_SlowFirstDeviceDoesNotHideTheOthers()
+        {
+            var stalled = new TcpListener(IPAddress.Parse("127.0.0.91"), 80); // takes the HTTP port, never answers
+            stalled.Start();
+            try
+            {
+                using var lan = new DeviceLan("127.0.0.91", "127.0.0.92", "127.0.0.93");
+                var devices = (await _scanner.ScanLocalAsync(1000)).OrderBy(d => d.IP).ToList();
+                Assert.Equal(new[] { "127.0.0.91", "127.0.0.92", "127.0.0.93" }, devices.Select(d => d.IP));
+            }
+            finally { stalled.Stop(); }
         }
 
         [Fact]
