@@ -677,7 +677,7 @@ namespace ZalbeTra
             return true;
         }
 
-        private static bool TryParseIpv4ToUInt32(string ipText, out uint value)
+        internal static bool TryParseIpv4ToUInt32(string ipText, out uint value)
         {
             value = 0;
             string[] parts = ipText.Split('.');

@@ -656,9 +656,7 @@ namespace EvviLia
             var parts = txtStart.Text.Trim().Split('.');
             if (parts.Length != 4 || !parts.All(p => byte.TryParse(p, out _))) { MessageBox.Show("IP格式错误"); return; }
             uint baseIp = (uint)(int.Parse(parts[0]) << 24 | int.Parse(parts[1]) << 16 | int.Parse(parts[2]) << 8 | int.Parse(parts[3]));
-            var maskParts = txtMask.Text.Trim().Split('.');
-            if (maskParts.Length != 4 || !maskParts.All(p => byte.TryParse(p, out _))) { MessageBox.Show("子网掩码格式错误"); return; }
-            uint mask = (uint)(int.Parse(maskParts[0]) << 24 | int.Parse(maskParts[1]) << 16 | int.Parse(maskParts[2]) << 8 | int.Parse(maskParts[3]));
+            if (!DeviceScanner.TryParseIpv4ToUInt32(txtMask.Text.Trim(), out uint mask)) { MessageBox.Show("子网掩码格式错误"); return; }
             uint lastIp = baseIp + (uint)(devices.Count - 1);
             // 递增分配不能越过子网：最后一个IP须与起始IP同网段，且不是广播地址
             if ((lastIp & mask) != (baseIp & mask) || (lastIp | mask) == uint.MaxValue) { MessageBox.Show($"从起始IP分配{devices.Count}个地址会超出子网范围"); return; }
