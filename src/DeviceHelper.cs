@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
@@ -200,7 +201,7 @@ namespace ZalbeTra
                     $"http://{ip}:80/api/system/device_id",
                     ct);
 
-                using var doc = DeviceJsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.GetProperty("success").GetBoolean()) return null;
                 var data = doc.RootElement.GetProperty("data");
 
@@ -223,7 +224,7 @@ namespace ZalbeTra
         {
             try
             {
-                using var doc = DeviceJsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
                 var dev = new FENNODEXDevice
                 {
@@ -239,7 +240,7 @@ namespace ZalbeTra
                     Channels = root.GetProperty("channels").GetInt32(),
                     UsedChannels = root.GetProperty("used_channels").GetInt32(),
                     SerialOverlayVisible = root.TryGetProperty("serial_overlay_visible", out var visible)
-                        && visible.ValueKind == DeviceJsonValueKind.True,
+                        && visible.ValueKind == JsonValueKind.True,
                     Activated = ReadOptionalBoolean(root, "activated")
                 };
                 return dev;
@@ -247,15 +248,15 @@ namespace ZalbeTra
             catch { return null; }
         }
 
-        private static bool? ReadOptionalBoolean(DeviceJsonElement element, string name)
+        private static bool? ReadOptionalBoolean(JsonElement element, string name)
         {
             return element.TryGetProperty(name, out var value)
-                && (value.ValueKind == DeviceJsonValueKind.True || value.ValueKind == DeviceJsonValueKind.False)
+                && (value.ValueKind == JsonValueKind.True || value.ValueKind == JsonValueKind.False)
                     ? value.GetBoolean()
                     : (bool?)null;
         }
 
-        private static string ReadPreferredModel(DeviceJsonElement element, string fallback = null)
+        private static string ReadPreferredModel(JsonElement element, string fallback = null)
         {
             if (element.TryGetProperty("display_model", out var displayModel))
             {
@@ -291,7 +292,7 @@ namespace ZalbeTra
             return IsUsableModel(usableFallback) ? usableFallback : "";
         }
 
-        private static string ReadJsonString(DeviceJsonElement element, string name)
+        private static string ReadJsonString(JsonElement element, string name)
         {
             return element.TryGetProperty(name, out var value)
                 ? value.GetString()?.Trim() ?? ""
@@ -321,7 +322,7 @@ namespace ZalbeTra
                     try
                     {
                         string json = await HttpGetStringAsync(http, $"{dev.Url}{path}", ct);
-                        using var doc = DeviceJsonDocument.Parse(json);
+                        using var doc = JsonDocument.Parse(json);
                         if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
                             !loginOk.GetBoolean() ||
                             !doc.RootElement.TryGetProperty("data", out var data))
@@ -366,7 +367,7 @@ namespace ZalbeTra
             try
             {
                 string json = await HttpGetStringAsync(http, $"{dev.Url}/api/auth/bootstrap", ct);
-                using var doc = DeviceJsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
                     !loginOk.GetBoolean() ||
                     !doc.RootElement.TryGetProperty("data", out var data) ||
@@ -375,8 +376,8 @@ namespace ZalbeTra
                     return;
                 }
 
-                if (activated.ValueKind == DeviceJsonValueKind.True ||
-                    activated.ValueKind == DeviceJsonValueKind.False)
+                if (activated.ValueKind == JsonValueKind.True ||
+                    activated.ValueKind == JsonValueKind.False)
                 {
                     dev.Activated = activated.GetBoolean();
                 }
@@ -390,7 +391,7 @@ namespace ZalbeTra
             try
             {
                 string json = await HttpGetStringAsync(http, $"{dev.Url}/api/license/status", ct);
-                using var doc = DeviceJsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
                     !loginOk.GetBoolean() ||
                     !doc.RootElement.TryGetProperty("data", out var data))
@@ -404,14 +405,14 @@ namespace ZalbeTra
                 }
 
                 if (data.TryGetProperty("is_valid", out var isValid) &&
-                    (isValid.ValueKind == DeviceJsonValueKind.True ||
-                     isValid.ValueKind == DeviceJsonValueKind.False))
+                    (isValid.ValueKind == JsonValueKind.True ||
+                     isValid.ValueKind == JsonValueKind.False))
                 {
                     dev.LicenseValid = isValid.GetBoolean();
                 }
 
                 if (data.TryGetProperty("max_channels", out var maxChannels) &&
-                    maxChannels.ValueKind == DeviceJsonValueKind.Number &&
+                    maxChannels.ValueKind == JsonValueKind.Number &&
                     maxChannels.TryGetInt32(out int channels))
                 {
                     dev.Channels = channels;
@@ -438,7 +439,7 @@ namespace ZalbeTra
 
                     using var resp = await http.SendAsync(request, ct);
                     string json = await resp.Content.ReadAsStringAsync();
-                    using var doc = DeviceJsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     if (!doc.RootElement.TryGetProperty("success", out var ok) ||
                         !ok.GetBoolean() ||
                         !doc.RootElement.TryGetProperty("data", out var data))
@@ -454,11 +455,11 @@ namespace ZalbeTra
 
                     if (data.TryGetProperty("version", out var version))
                     {
-                        if (version.ValueKind == DeviceJsonValueKind.String)
+                        if (version.ValueKind == JsonValueKind.String)
                         {
                             SetVersionIfUsable(dev, version.GetString());
                         }
-                        else if (version.ValueKind == DeviceJsonValueKind.Object)
+                        else if (version.ValueKind == JsonValueKind.Object)
                         {
                             if (version.TryGetProperty("firmware", out var firmware))
                             {
@@ -497,13 +498,13 @@ namespace ZalbeTra
 
             try
             {
-                string payload = DeviceJsonSerializer.Serialize(new { username = "admin", password });
+                string payload = JsonSerializer.Serialize(new { username = "admin", password });
                 using var resp = await http.PostAsync(
                     $"{url}/api/auth/login",
                     new StringContent(payload, Encoding.UTF8, "application/json"),
                     ct);
                 string json = await resp.Content.ReadAsStringAsync();
-                using var doc = DeviceJsonDocument.Parse(json);
+                using var doc = JsonDocument.Parse(json);
                 if (!doc.RootElement.TryGetProperty("success", out var ok) || !ok.GetBoolean() ||
                     !doc.RootElement.TryGetProperty("data", out var data) ||
                     !data.TryGetProperty("token", out var token))

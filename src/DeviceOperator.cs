@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
@@ -51,7 +52,7 @@ namespace ZalbeTra
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(CommandTimeoutMs) };
-                string payload = DeviceJsonSerializer.Serialize(new { username = "admin", password });
+                string payload = JsonSerializer.Serialize(new { username = "admin", password });
                 return await PostAsync(http, $"{dev.Url}/api/auth/bootstrap", new StringContent(payload, Encoding.UTF8, "application/json"), "");
             }
             catch (Exception ex)
@@ -93,13 +94,13 @@ namespace ZalbeTra
                 request.Headers.Add("Authorization", $"Bearer {token}");
 
             using var resp = await http.SendAsync(request);
-            using var doc = DeviceJsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             return ReadResult(doc.RootElement);
         }
 
-        private static (bool, string) ReadResult(DeviceJsonElement root)
+        private static (bool, string) ReadResult(JsonElement root)
         {
-            bool success = root.TryGetProperty("success", out var ok) && ok.ValueKind == DeviceJsonValueKind.True;
+            bool success = root.TryGetProperty("success", out var ok) && ok.ValueKind == JsonValueKind.True;
             string msg = root.TryGetProperty("message", out var message) ? message.GetString() ?? "" : "";
             return (success, msg.Length > 0 ? msg : success ? "成功" : "设备拒绝");
         }
@@ -109,7 +110,7 @@ namespace ZalbeTra
             values["cmd"] = cmd;
             values["device_id"] = dev.DeviceId;
             values["mac"] = dev.MAC;
-            byte[] req = Encoding.UTF8.GetBytes(DeviceJsonSerializer.Serialize(values));
+            byte[] req = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(values));
 
             return Task.Run(() =>
             {
@@ -131,14 +132,14 @@ namespace ZalbeTra
                         string json = Encoding.UTF8.GetString(sock.Receive(ref remoteEp));
                         try
                         {
-                            using var doc = DeviceJsonDocument.Parse(json);
+                            using var doc = JsonDocument.Parse(json);
                             var root = doc.RootElement;
                             if (root.TryGetProperty("device_id", out var id) &&
                                 string.Equals(id.GetString(), dev.DeviceId, StringComparison.OrdinalIgnoreCase))
                             {
                                 var (success, msg) = ReadResult(root);
                                 return (success, msg, root.TryGetProperty("serial_overlay_visible", out var visible)
-                                    && visible.ValueKind == DeviceJsonValueKind.True);
+                                    && visible.ValueKind == JsonValueKind.True);
                             }
                         }
                         catch { } // not a device reply
