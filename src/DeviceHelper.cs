@@ -323,8 +323,8 @@ namespace ZalbeTra
                     {
                         string json = await HttpGetStringAsync(http, $"{dev.Url}{path}", ct);
                         using var doc = JsonDocument.Parse(json);
-                        if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
-                            !loginOk.GetBoolean() ||
+                        if (!doc.RootElement.TryGetProperty("success", out var ok) ||
+                            !ok.GetBoolean() ||
                             !doc.RootElement.TryGetProperty("data", out var data))
                         {
                             continue;
@@ -368,8 +368,8 @@ namespace ZalbeTra
             {
                 string json = await HttpGetStringAsync(http, $"{dev.Url}/api/auth/bootstrap", ct);
                 using var doc = JsonDocument.Parse(json);
-                if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
-                    !loginOk.GetBoolean() ||
+                if (!doc.RootElement.TryGetProperty("success", out var ok) ||
+                    !ok.GetBoolean() ||
                     !doc.RootElement.TryGetProperty("data", out var data) ||
                     !data.TryGetProperty("activated", out var activated))
                 {
@@ -392,8 +392,8 @@ namespace ZalbeTra
             {
                 string json = await HttpGetStringAsync(http, $"{dev.Url}/api/license/status", ct);
                 using var doc = JsonDocument.Parse(json);
-                if (!doc.RootElement.TryGetProperty("success", out var loginOk) ||
-                    !loginOk.GetBoolean() ||
+                if (!doc.RootElement.TryGetProperty("success", out var ok) ||
+                    !ok.GetBoolean() ||
                     !doc.RootElement.TryGetProperty("data", out var data))
                 {
                     return;

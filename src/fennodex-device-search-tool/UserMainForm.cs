@@ -737,12 +737,12 @@ namespace EvviLia
                 Text = title, Size = new Size(390, 190), StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false
             };
-            var lblL = new Label { Text = prompt, Location = new Point(10, 15), AutoSize = true };
+            var lblPrompt = new Label { Text = prompt, Location = new Point(10, 15), AutoSize = true };
             var txtPass = new TextBox { Location = new Point(10, 40), Width = 350, UseSystemPasswordChar = true };
-            var lblC = new Label { Text = "再次输入:", Location = new Point(10, 72), AutoSize = true };
+            var lblConfirm = new Label { Text = "再次输入:", Location = new Point(10, 72), AutoSize = true };
             var txtConfirm = new TextBox { Location = new Point(10, 95), Width = 350, UseSystemPasswordChar = true };
             var btnOk = new Button { Text = "确定", DialogResult = DialogResult.OK, Location = new Point(280, 125), Width = 80 };
-            form.Controls.AddRange(new Control[] { lblL, txtPass, lblC, txtConfirm, btnOk });
+            form.Controls.AddRange(new Control[] { lblPrompt, txtPass, lblConfirm, txtConfirm, btnOk });
             form.AcceptButton = btnOk;
             if (form.ShowDialog() != DialogResult.OK)
                 return null;
@@ -783,9 +783,9 @@ namespace EvviLia
         {
             if (a == null)
                 return false;
-            if (DeviceIdentityHelper.TryExtractValidUid(a.DeviceId, out var aa) &&
-                DeviceIdentityHelper.TryExtractValidUid(b.DeviceId, out var bb))
-                return aa == bb;
+            if (DeviceIdentityHelper.TryExtractValidUid(a.DeviceId, out var aUid) &&
+                DeviceIdentityHelper.TryExtractValidUid(b.DeviceId, out var bUid))
+                return aUid == bUid;
             if (!string.IsNullOrWhiteSpace(a.MAC) && !string.IsNullOrWhiteSpace(b.MAC))
                 return a.MAC.Equals(b.MAC, StringComparison.OrdinalIgnoreCase);
             return a.IP == b.IP;
