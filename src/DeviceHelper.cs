@@ -107,13 +107,10 @@ namespace ZalbeTra
             }
 
             var devices = new List<FENNODEXDevice>();
-            string startIpText = FormatIpv4(startValue);
-            string endIpText = FormatIpv4(endValue);
-            Log?.Invoke($"跨网段扫描: {startIpText} - {endIpText} ({total}个IP)");
+            Log?.Invoke($"跨网段扫描: {FormatIpv4(startValue)} - {FormatIpv4(endValue)} ({total}个IP)");
 
             int workerCount = (int)Math.Min(MaxRangeScanConcurrency, total);
             ulong current = startValue;
-            ulong end = endValue;
             object cursorLock = new object();
 
             var workers = new List<Task>(workerCount);
@@ -126,7 +123,7 @@ namespace ZalbeTra
                         ulong probeValue;
                         lock (cursorLock)
                         {
-                            if (current > end)
+                            if (current > endValue)
                             {
                                 break;
                             }
@@ -253,7 +250,7 @@ namespace ZalbeTra
             return element.TryGetProperty(name, out var value)
                 && (value.ValueKind == JsonValueKind.True || value.ValueKind == JsonValueKind.False)
                     ? value.GetBoolean()
-                    : (bool?)null;
+                    : null;
         }
 
         private static string ReadPreferredModel(JsonElement element, string fallback = null)
@@ -668,8 +665,8 @@ namespace ZalbeTra
                 return false;
             }
 
-            total = (ulong)endValue - (ulong)startValue + 1UL;
-            if (total > (ulong)MaxRangeScanIps)
+            total = (ulong)endValue - startValue + 1;
+            if (total > MaxRangeScanIps)
             {
                 errorMessage = $"IP范围过大，共{total}个IP，最多支持{MaxRangeScanIps}个IP，请缩小扫描范围";
                 return false;

@@ -298,10 +298,9 @@ namespace EvviLia
                 return;
             }
 
-            var typeName = GetDeviceTypeName(dev.DeviceType);
             _grid.Rows.Add(
                 false,
-                typeName,
+                GetDeviceTypeName(dev.DeviceType),
                 dev.IP,
                 FormatDeviceId(dev.DeviceId),
                 dev.Model,
@@ -342,9 +341,8 @@ namespace EvviLia
         {
             if (_grid.SelectedRows.Count > 0 && _grid.SelectedRows[0].Tag is FENNODEXDevice d)
             {
-                var typeName = GetDeviceTypeName(d.DeviceType);
                 _lblInfo.Text =
-                    $"类型: {typeName}\nIP: {d.IP}\n" +
+                    $"类型: {GetDeviceTypeName(d.DeviceType)}\nIP: {d.IP}\n" +
                     $"序列号: {FormatDeviceId(d.DeviceId)}\n" +
                     $"型号: {d.Model}\nMAC: {d.MAC}\n" +
                     $"激活: {FormatActivationStatus(d)}\n" +
